@@ -1,0 +1,153 @@
+using System;
+using System.Linq;
+using System.Text;
+using System.Net;
+using ThinDbLibrary;
+using System.Net.Sockets;
+using System.IO;
+
+namespace WinFormAppBackupFiles
+{
+    /// <summary>
+    /// Sends every eligible file in one folder over a single TCP connection, logging each transfer
+    /// to filebackup.log inside that folder.
+    /// </summary>
+    class FileSender
+    {
+        ConfigAccess ca = new ConfigAccess("config.ini");
+        /// <summary>
+        /// One socket per instance; it is closed after sendFile, so an instance can send only once.
+        /// </summary>
+        Socket sock = new Socket(AddressFamily.InterNetwork,SocketType.Stream,ProtocolType.Tcp);
+
+        private void renameLogFile(String fileFullPath)
+        {
+            if (File.Exists(fileFullPath + "\\filebackup.log"))
+            {
+                FileInfo fi = new FileInfo(fileFullPath + "\\filebackup.log");
+                // Rolls the log once it exceeds 1 MB (1048576 bytes), renaming it with a timestamp
+                // suffix such as filebackup.log.20240101120000.
+                if (fi.Length > 1048576)
+                    fi.MoveTo(fileFullPath + "\\filebackup.log." + DateTime.Now.ToString("yyyyMMddHHmmss"));
+                    
+            }
+        }
+
+        public Boolean sendFile(String fileFullPath)
+        {
+            renameLogFile(fileFullPath);
+            
+            String portNumber = ca.GetString("System", "remote_port_number", "4051");
+            String remoteIpAddress = ca.GetString("System", "remote_ip_address", "localhost");
+
+            ConfigItem ci = ca.GetItem("System.latest_backup");
+            DateTime latestBackup = ca.GetDateTime("System.latest_backup");
+            // Goes back one hour from the last recorded backup so files changed shortly before it
+            // are sent again.
+            latestBackup = latestBackup.AddMinutes(-60);
+
+            String folderName = fileFullPath;
+
+            try
+            {
+                DirectoryInfo fsFolder = new DirectoryInfo(folderName);
+
+                sock.Connect(new IPEndPoint(IPAddress.Parse(remoteIpAddress), int.Parse(portNumber)));
+
+                foreach(FileInfo fi in fsFolder.GetFiles())
+                {
+                    try
+                    {
+                        String filename = fi.Name;
+
+                        // The log itself is never sent; other files are skipped only when a last
+                        // backup exists and both write and access times fall before the adjusted
+                        // cutoff.
+                        if (!("filebackup.log".Equals(filename.ToLower())
+                            || (ci != null && DateTime.Compare(fi.LastWriteTime, latestBackup) < 0 && DateTime.Compare(fi.LastAccessTime, latestBackup) < 0)))
+                        {
+                            String fileToWrite = fi.FullName;
+
+                            using (FileStream fileSource = new FileStream(fileToWrite, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                            {
+                                long totalRead = 0;
+                                long fileLength = fileSource.Length;
+                                // Header is "SEND_FILE0,name,length"; the server answers with up
+                                // to 32 bytes that must contain "OK" before content is sent.
+                                string info = "SEND_FILE0," + Path.GetFileName(fileToWrite) + "," + fileLength;
+                                String fileName = Path.GetFileName(fileToWrite);
+
+                                sock.Send(Encoding.Default.GetBytes(info));
+
+                                int maxTransNum = 1024;
+
+                                byte[] status = new byte[32];
+                                sock.Receive(status);
+                                String statusMessage = Encoding.Default.GetString(status);
+                                if (statusMessage.Contains("OK"))
+                                {
+                                    byte[] bytes = new byte[maxTransNum];
+                                    int nRead;
+
+                                    while ((nRead = fileSource.Read(bytes, 0, maxTransNum)) != 0)
+                                    {
+                                        int length = nRead;  //Decides length to transport
+                                        int transLength = 0;
+
+                                        // Send may accept fewer bytes than asked, so this loops
+                                        // until the whole chunk has gone out.
+                                        while ((transLength += sock.Send(bytes, transLength, length - transLength, SocketFlags.None)) < length)
+                                        {
+                                            totalRead += transLength;
+                                        }
+                                    }
+                                }
+
+
+                                // The log line is written even when the server's reply lacked "OK"
+                                // and no content was sent.
+                                string message = "File of " + fileName + " is backuped at time：" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\n";
+                                File.AppendAllText(fileFullPath + "\\filebackup.log", message);
+
+                                fileSource.Close();
+                                fileSource.Dispose();
+
+                                // Saved after every file, so an interruption keeps the time of the
+                                // last finished transfer.
+                                ca.SetValue("System.latest_backup", DateTime.Now);
+                                ca.Save();
+                            }
+                        }
+
+                        // Pauses two seconds between files, including skipped ones.
+                        System.Threading.Thread.Sleep(2000);
+                    }
+                    catch (Exception e)
+                    {
+                        Console.WriteLine(e.Message);
+                        File.AppendAllText(fileFullPath + "\\filebackup.log", e.Message + "\n");
+                    }
+                }
+
+
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine(e.Message);
+                File.AppendAllText(fileFullPath + "\\filebackup.log", e.Message+"\n");
+                // Connection or folder failures end the run and report false.
+                return false;
+            }
+            finally
+            {
+                if (sock != null)
+                {
+                    sock.Close();
+                    sock.Dispose();
+                }
+            }
+            return true;
+        
+        }
+    }
+}
