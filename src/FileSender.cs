@@ -52,7 +52,7 @@ namespace WinFormAppBackupFiles
             {
                 DirectoryInfo fsFolder = new DirectoryInfo(folderName);
 
-                sock.Connect(new IPEndPoint(IPAddress.Parse(remoteIpAddress), int.Parse(portNumber)));
+                sock.Connect(remoteIpAddress, int.Parse(portNumber));
 
                 foreach(FileInfo fi in fsFolder.GetFiles())
                 {
@@ -101,21 +101,20 @@ namespace WinFormAppBackupFiles
                                             totalRead += transLength;
                                         }
                                     }
+
+                                    // Only a file the server took is logged and recorded.
+                                    string message = "File of " + fileName + " is backuped at time：" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\n";
+                                    File.AppendAllText(fileFullPath + "\\filebackup.log", message);
+
+                                    // Saved after every file, so an interruption keeps the time of the
+                                    // last finished transfer.
+                                    ca.SetValue("System.latest_backup", DateTime.Now);
+                                    ca.Save();
                                 }
 
 
-                                // The log line is written even when the server's reply lacked "OK"
-                                // and no content was sent.
-                                string message = "File of " + fileName + " is backuped at time：" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\n";
-                                File.AppendAllText(fileFullPath + "\\filebackup.log", message);
-
                                 fileSource.Close();
                                 fileSource.Dispose();
-
-                                // Saved after every file, so an interruption keeps the time of the
-                                // last finished transfer.
-                                ca.SetValue("System.latest_backup", DateTime.Now);
-                                ca.Save();
                             }
                         }
 
