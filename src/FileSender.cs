@@ -56,6 +56,9 @@ namespace WinFormAppBackupFiles
 
                 foreach(FileInfo fi in fsFolder.GetFiles())
                 {
+                    // A failure between a header and the end of its content leaves the stream out of
+                    // step, so it ends the run; any other failure skips only this file.
+                    Boolean midway = false;
                     try
                     {
                         String filename = fi.Name;
@@ -77,6 +80,7 @@ namespace WinFormAppBackupFiles
                                 string info = "SEND_FILE0," + Path.GetFileName(fileToWrite) + "," + fileLength;
                                 String fileName = Path.GetFileName(fileToWrite);
 
+                                midway = true;
                                 sock.Send(Encoding.Default.GetBytes(info));
 
                                 int maxTransNum = 1024;
@@ -101,6 +105,7 @@ namespace WinFormAppBackupFiles
                                             totalRead += transLength;
                                         }
                                     }
+                                    midway = false;
 
                                     // Only a file the server took is logged and recorded.
                                     string message = "File of " + fileName + " is backuped at time：" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\n";
@@ -121,7 +126,7 @@ namespace WinFormAppBackupFiles
                         // Pauses two seconds between files, including skipped ones.
                         System.Threading.Thread.Sleep(2000);
                     }
-                    catch (Exception e)
+                    catch (Exception e) when (!midway)
                     {
                         Console.WriteLine(e.Message);
                         File.AppendAllText(fileFullPath + "\\filebackup.log", e.Message + "\n");
@@ -134,7 +139,7 @@ namespace WinFormAppBackupFiles
             {
                 Console.WriteLine(e.Message);
                 File.AppendAllText(fileFullPath + "\\filebackup.log", e.Message+"\n");
-                // Connection or folder failures end the run and report false.
+                // Connection, folder or mid-file failures end the run and report false.
                 return false;
             }
             finally
