@@ -20,22 +20,22 @@ namespace WinFormAppBackupFiles
         /// </summary>
         Socket sock = new Socket(AddressFamily.InterNetwork,SocketType.Stream,ProtocolType.Tcp);
 
-        private void renameLogFile(String fileFullPath)
+        private void renameLogFile(String folderPath)
         {
-            if (File.Exists(fileFullPath + "\\filebackup.log"))
+            if (File.Exists(folderPath + "\\filebackup.log"))
             {
-                FileInfo fi = new FileInfo(fileFullPath + "\\filebackup.log");
+                FileInfo fi = new FileInfo(folderPath + "\\filebackup.log");
                 // Rolls the log once it exceeds 1 MB (1048576 bytes), renaming it with a timestamp
                 // suffix such as filebackup.log.20240101120000.
                 if (fi.Length > 1048576)
-                    fi.MoveTo(fileFullPath + "\\filebackup.log." + DateTime.Now.ToString("yyyyMMddHHmmss"));
+                    fi.MoveTo(folderPath + "\\filebackup.log." + DateTime.Now.ToString("yyyyMMddHHmmss"));
                     
             }
         }
 
-        public Boolean sendFile(String fileFullPath)
+        public Boolean sendFile(String folderPath)
         {
-            renameLogFile(fileFullPath);
+            renameLogFile(folderPath);
             
             String portNumber = ca.GetString("System", "remote_port_number", "4051");
             String remoteIpAddress = ca.GetString("System", "remote_ip_address", "localhost");
@@ -46,11 +46,9 @@ namespace WinFormAppBackupFiles
             // are sent again.
             latestBackup = latestBackup.AddMinutes(-60);
 
-            String folderName = fileFullPath;
-
             try
             {
-                DirectoryInfo fsFolder = new DirectoryInfo(folderName);
+                DirectoryInfo fsFolder = new DirectoryInfo(folderPath);
 
                 sock.Connect(remoteIpAddress, int.Parse(portNumber));
 
@@ -109,7 +107,7 @@ namespace WinFormAppBackupFiles
 
                                     // Only a file the server took is logged and recorded.
                                     string message = "File of " + fileName + " is backuped at time：" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\n";
-                                    File.AppendAllText(fileFullPath + "\\filebackup.log", message);
+                                    File.AppendAllText(folderPath + "\\filebackup.log", message);
 
                                     // Saved after every file, so an interruption keeps the time of the
                                     // last finished transfer.
@@ -129,7 +127,7 @@ namespace WinFormAppBackupFiles
                     catch (Exception e) when (!midway)
                     {
                         Console.WriteLine(e.Message);
-                        File.AppendAllText(fileFullPath + "\\filebackup.log", e.Message + "\n");
+                        File.AppendAllText(folderPath + "\\filebackup.log", e.Message + "\n");
                     }
                 }
 
@@ -138,7 +136,7 @@ namespace WinFormAppBackupFiles
             catch (Exception e)
             {
                 Console.WriteLine(e.Message);
-                File.AppendAllText(fileFullPath + "\\filebackup.log", e.Message+"\n");
+                File.AppendAllText(folderPath + "\\filebackup.log", e.Message+"\n");
                 // Connection, folder or mid-file failures end the run and report false.
                 return false;
             }

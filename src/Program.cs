@@ -30,11 +30,11 @@ namespace WinFormAppBackupFiles
             th.Start(path);
         }
 
-        static void tryToSendFiles(object fileFullPath)
+        static void tryToSendFiles(object folderPath)
         {
             FileSender fileSender = new FileSender();
 
-            fileSender.sendFile((String)fileFullPath);
+            fileSender.sendFile((String)folderPath);
         }
     }
 }
