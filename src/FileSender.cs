@@ -76,7 +76,6 @@ namespace WinFormAppBackupFiles
                                 // Header is "SEND_FILE0,name,length"; the server answers with up
                                 // to 32 bytes that must contain "OK" before content is sent.
                                 string info = "SEND_FILE0," + Path.GetFileName(fileToWrite) + "," + fileLength;
-                                String fileName = Path.GetFileName(fileToWrite);
 
                                 midway = true;
                                 sock.Send(Encoding.Default.GetBytes(info));
@@ -93,12 +92,11 @@ namespace WinFormAppBackupFiles
 
                                     while ((nRead = fileSource.Read(bytes, 0, maxTransNum)) != 0)
                                     {
-                                        int length = nRead;  //Decides length to transport
                                         int transLength = 0;
 
                                         // Send may accept fewer bytes than asked, so this loops
                                         // until the whole chunk has gone out.
-                                        while ((transLength += sock.Send(bytes, transLength, length - transLength, SocketFlags.None)) < length)
+                                        while ((transLength += sock.Send(bytes, transLength, nRead - transLength, SocketFlags.None)) < nRead)
                                         {
                                             totalRead += transLength;
                                         }
@@ -106,7 +104,7 @@ namespace WinFormAppBackupFiles
                                     midway = false;
 
                                     // Only a file the server took is logged and recorded.
-                                    string message = "File of " + fileName + " is backuped at time：" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\n";
+                                    string message = "File of " + filename + " is backuped at time：" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\n";
                                     File.AppendAllText(folderPath + "\\filebackup.log", message);
 
                                     // Saved after every file, so an interruption keeps the time of the

@@ -18,16 +18,15 @@ namespace WinFormAppBackupFiles
             // Defaults to a backupfiles folder in the user's Documents when the setting is absent.
             String clientFilesFolder = ca.GetString("System", "client_files_folder", Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\backupfiles\\");
             
-            string path = clientFilesFolder;
-            if (!System.IO.Directory.Exists(path))
+            if (!System.IO.Directory.Exists(clientFilesFolder))
             {
-                System.IO.Directory.CreateDirectory(path);
+                System.IO.Directory.CreateDirectory(clientFilesFolder);
             }
 
 
             // Sending runs on its own foreground thread, so the process stays alive until it ends.
             Thread th = new Thread(tryToSendFiles);
-            th.Start(path);
+            th.Start(clientFilesFolder);
         }
 
         static void tryToSendFiles(object folderPath)
